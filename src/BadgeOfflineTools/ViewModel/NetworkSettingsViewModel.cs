@@ -1,0 +1,31 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using SimpleWifi;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace BadgeOfflineTools.ViewModel;
+
+public partial class NetworkSettingsViewModel : ObservableObject
+{
+    [ObservableProperty]
+    private string _selectedWifi;
+
+    [ObservableProperty]
+    private ObservableCollection<string> _wifiList = new();
+
+    private static Wifi wifi = new Wifi();
+
+    public async Task LoadWifiListAsync()
+    {
+        // Sorting first puts the strongest signal at the top, and the later filter and projection
+        // keep that order.
+        var d = wifi.GetAccessPoints().OrderByDescending(x => x.SignalStrength);
+        foreach (var item in d.Where(x => !string.IsNullOrWhiteSpace(x.Name)).Distinct().Select(x => x.Name))
+        {
+            WifiList.Add(item);
+        }
+        // Everything above runs synchronously; this await only satisfies the async signature.
+        await Task.CompletedTask;
+    }
+}
