@@ -27,6 +27,11 @@ namespace Evmevik.Application.UploadBadgeOffline
         public bool EnableUpdate => ConfigOrigin != ConfigOriginEnum.Server;
         
         public bool IntranetMode { get; set; }
+
+        /// <summary>
+        /// NTP server whose time is sent to the badges.
+        /// </summary>
+        public string NtpServer { get; set; } = AppConst.StNtpServer;
         
         public ConfigOriginEnum ConfigOrigin { get; set; }
 

@@ -13,6 +13,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Evmevik.Application.UploadBadgeOffline.Dto;
+using Evmevik.Application.UploadBadgeOffline.External;
 using Evmevik.Application.UploadBadgeOffline.Utils;
 using Evmevik.Application.UploadBadgeOffline.ValueObjects;
 using Evmevik.Application.UploadBadgeOffline.ViewModel;

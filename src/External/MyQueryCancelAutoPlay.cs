@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using Evmevik.Application.UploadBadgeOffline.Utils;
 
 namespace Evmevik.Application.UploadBadgeOffline.External
 {

@@ -14,7 +14,6 @@ using System.IO;
 using Evmevik.Application.UploadBadgeOffline.ValueObjects;
 using HandyControl.Controls;
 using Evmevik.Application.UploadBadgeOffline.Utils;
-using HandyControl.Tools.Extension;
 using Evmevik.Application.UploadBadgeOffline.Extensions;
 using Evmevik.Application.UploadBadgeOffline.ViewModel;
 

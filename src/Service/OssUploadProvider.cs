@@ -7,7 +7,6 @@ using Evmevik.Application.UploadBadgeOffline.Dto;
 using System;
 using Evmevik.Application.UploadBadgeOffline.ViewModel;
 using Aliyun.OSS;
-using HandyControl.Tools.Extension;
 using System.Linq;
 
 namespace Evmevik.Application.UploadBadgeOffline.Service;

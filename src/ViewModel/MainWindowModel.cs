@@ -392,7 +392,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
             }
 
             //从ntp获取当前时间
-            var currentTime = await Utils.NtpTime.GetNetworkTimeAsync("172.31.101.21");
+            var currentTime = await Utils.NtpTime.GetNetworkTimeAsync(_commonSettingsOptions.NtpServer);
             // The badge expects the time as 14 digits, for example AT+STIME=20240102030405 for 2
             // Jan 2024 03:04:05.
             var command = $"AT+STIME={currentTime:yyyyMMddHHmmss}";
@@ -474,9 +474,27 @@ public partial class MainWindowModel : ObservableObject, IDisposable
         };
     }
 
+    /// <summary>
+    /// Gives a fresh token source when there is none or Pause/Cancel left it cancelled, since
+    /// HandleUploadChannel stops while it is cancelled. With auto upload on, every listed file not
+    /// yet uploaded is queued; the upload loop started by Initialize picks them up.
+    /// </summary>
     internal void StartAutoUpload()
     {
-      
+        if (CancellationTokenSource == null || CancellationTokenSource.IsCancellationRequested)
+        {
+            CancellationTokenSource = new CancellationTokenSource();
+        }
+
+        if (!LiteDbUtils.IsAutoUpload())
+        {
+            return;
+        }
+
+        foreach (var file in FileInfoList.Where(t => !t.IsUpload).ToArray())
+        {
+            UploadChannelWriterWrite(file.CacheFilePath);
+        }
     }
 
     private void RemoveDevice(string deviceNo)

@@ -276,7 +276,7 @@ namespace Evmevik.Application.UploadBadgeOffline.Views {
         {
             Task.Run(async () =>
             {
-                var currenttime = await NtpTime.GetNetworkTimeAsync("172.31.101.21");
+                var currenttime = await NtpTime.GetNetworkTimeAsync(_commonSettingsOptions.NtpServer);
                 var model = AppStartup.App.GetRequiredService<MainWindowModel>();
                 foreach (var handle in model._serialPortList.Values)
                 {

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace BadgeOfflineTools.ViewModel;
+namespace Evmevik.Application.UploadBadgeOffline.ViewModel;
 
 public partial class NetworkSettingsViewModel : ObservableObject
 {

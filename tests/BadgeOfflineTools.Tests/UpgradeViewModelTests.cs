@@ -1,0 +1,50 @@
+using System.IO.Compression;
+using Evmevik.Application.UploadBadgeOffline;
+using Evmevik.Application.UploadBadgeOffline.Service;
+using Evmevik.Application.UploadBadgeOffline.ViewModel;
+using Microsoft.Extensions.Logging.Abstractions;
+using Refit;
+using Xunit;
+using static BadgeOfflineTools.Tests.TestEnvironment;
+
+namespace BadgeOfflineTools.Tests;
+
+public class UpgradeViewModelTests
+{
+    private static readonly string NextDir = Path.Combine(Environment.CurrentDirectory, "next");
+
+    private static void CreateZip(string path, string entryName)
+    {
+        File.Delete(path);
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        using var writer = new StreamWriter(zip.CreateEntry(entryName).Open());
+        writer.Write("content of " + entryName);
+    }
+
+    [Fact]
+    public async Task DownloadUpdate_LeavesThePackageFilesInNext()
+    {
+        CreateZip(UpdatePackage, "BadgeOfflineTools.txt");
+        var api = RestService.For<IToolHttpApi>(new HttpClient { BaseAddress = new Uri(ServerUrl()) });
+        var model = new UpgradeViewModel(NullLogger<UpgradeViewModel>.Instance, api, new CommonSettingsOptions());
+
+        Assert.Equal("9.9.9.9", (await api.GetCommonInfo()).Data.Version);
+        await model.DownloadUpdateAsync();
+
+        Assert.Equal("content of BadgeOfflineTools.txt", File.ReadAllText(Path.Combine(NextDir, "BadgeOfflineTools.txt")));
+        Assert.False(File.Exists(Path.Combine(Environment.CurrentDirectory, "update.zip")));
+    }
+
+    [Fact]
+    public void UnZipUpdate_ExtractsAnUpdateZipIntoNextAndDeletesIt()
+    {
+        var updateZip = Path.Combine(Environment.CurrentDirectory, "update.zip");
+        CreateZip(updateZip, "staged.txt");
+        var model = new UpgradeViewModel(NullLogger<UpgradeViewModel>.Instance, null, new CommonSettingsOptions());
+
+        model.UnZipUpdate();
+
+        Assert.True(File.Exists(Path.Combine(NextDir, "staged.txt")));
+        Assert.False(File.Exists(updateZip));
+    }
+}
