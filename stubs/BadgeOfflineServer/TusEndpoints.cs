@@ -113,13 +113,6 @@ public static class TusEndpoints
             await next();
         });
 
-        app.MapMethods("/files", ["OPTIONS"], (HttpResponse response) =>
-        {
-            response.Headers["Tus-Version"] = Version;
-            response.Headers["Tus-Extension"] = "creation,concatenation";
-            return Results.NoContent();
-        });
-
         app.MapPost("/files", async (HttpContext context) =>
         {
             var headers = context.Request.Headers;

@@ -25,13 +25,13 @@ public class TusClient : ITusClient
         request.Headers.TryAddWithoutValidation("Upload-Length", option.UploadLength.ToString());
         if (option.Metadata is { Count: > 0 })
             request.Headers.TryAddWithoutValidation("Upload-Metadata", option.Metadata.Serialize());
-        var response = await _httpClient.SendAsync(request, cancellationToken);
+        using var response = await _httpClient.SendAsync(request, cancellationToken);
         if (!response.IsSuccessStatusCode)
             throw new TusException($"tus creation failed: {(int)response.StatusCode} {response.StatusCode}", request, response);
         if (response.Headers.Location is not { } location)
             throw new TusException("tus creation answered without a Location header", request, response);
         var fileLocation = location.IsAbsoluteUri ? location : new Uri(option.Endpoint, location);
-        return new TusCreateResponse { FileLocation = fileLocation, OriginResponseMessage = response };
+        return new TusCreateResponse { FileLocation = fileLocation };
     }
 
     public async Task TusPatchAsync(TusPatchRequestOption option, CancellationToken cancellationToken = default)
@@ -68,7 +68,7 @@ public class TusClient : ITusClient
             using (response)
                 offset = ReadLong(response, "Upload-Offset") ?? offset + count;
             if (option.OnProgressAsync != null)
-                await option.OnProgressAsync(new UploadProgressEvent { UploadedSize = offset, TotalSize = length });
+                await option.OnProgressAsync(new UploadProgressEvent { UploadedSize = offset });
         }
 
         if (option.OnCompletedAsync != null)

@@ -16,7 +16,6 @@ public class TusCreateRequestOption
 public class TusCreateResponse
 {
     public Uri FileLocation { get; init; }
-    public HttpResponseMessage OriginResponseMessage { get; init; }
 }
 
 /// <summary>What TusPatchAsync sends: Stream (position 0 = first byte of the upload) to FileLocation.</summary>

@@ -5,7 +5,6 @@ namespace BirdMessenger.Delegates;
 public class UploadProgressEvent
 {
     public long UploadedSize { get; init; }
-    public long TotalSize { get; init; }
 }
 
 /// <summary>Given when the upload has all its bytes.</summary>
