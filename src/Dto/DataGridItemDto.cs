@@ -109,14 +109,16 @@ public partial class DataGridItemDto : ObservableObject
                                 DeviceNo = DeviceNo,
                                 Message = $"上传失败！{t.Exception}"
                             });
+                    // A retry that uploaded the file leaves the row as UploadAsync set it.
+                    if (IsUpload)
+                        return;
                     // These properties are bound to the grid, so they are set on the UI thread.
                     App.Current.Dispatcher.Invoke(() =>
                     {
                         StatusDesc = "待重试";
                         Status = StatusValueEnum.Uploading;
                     });
-                    // The file is put back on the upload queue one second later, whatever the
-                    // upload result was.
+                    // Otherwise the file is put back on the upload queue one second later.
                     _ = Task.Run(async () =>
                     {
                         await Task.Delay(1000);

@@ -55,7 +55,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
         public string GetNextProgram()
         {
 
-            string location = Assembly.GetExecutingAssembly().Location;
+            string location = Process.GetCurrentProcess().MainModule!.FileName;
             string fileName = Path.GetFileName(location);
             string nextLocation = Path.Combine(_nextDir, fileName);
             _logger.LogDebug("新版本程序路径：{path}", nextLocation);

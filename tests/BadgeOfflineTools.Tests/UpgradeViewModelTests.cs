@@ -36,6 +36,17 @@ public class UpgradeViewModelTests
     }
 
     [Fact]
+    public void GetNextProgram_NamesTheRunningProgramFileInNext()
+    {
+        Directory.CreateDirectory(NextDir);
+        var program = Path.Combine(NextDir, Path.GetFileName(Environment.ProcessPath));
+        File.WriteAllText(program, "");
+        var model = new UpgradeViewModel(NullLogger<UpgradeViewModel>.Instance, null, new CommonSettingsOptions());
+
+        Assert.Equal(program, model.GetNextProgram());
+    }
+
+    [Fact]
     public void UnZipUpdate_ExtractsAnUpdateZipIntoNextAndDeletesIt()
     {
         var updateZip = Path.Combine(Environment.CurrentDirectory, "update.zip");
