@@ -13,8 +13,8 @@ using global::System.Net.Http.Headers;
 using global::Refit;
 
     /// <summary>
-    /// Refit's source generator emits this class, and Refit builds its clients from it at runtime.
-    /// Edits here are lost on the next build, so change IToolHttpApi instead.
+    /// An older Refit's source generator wrote this class. Refit's generator now builds the
+    /// IToolHttpApi client at compile time, so this class is compiled and not used.
     /// </summary>
     [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
     [global::System.Diagnostics.DebuggerNonUserCode]
