@@ -87,7 +87,7 @@ namespace Evmevik.Application.UploadBadgeOffline
 
                     // The 5000 ms token bounds only the request; the caller's wait is set
                     // separately by waitMilliseconds.
-                    var token = new CancellationTokenSource(5000);
+                    using var token = new CancellationTokenSource(5000);
                     var commonInfo = await toolApi.GetCommonInfo(tenantId,token.Token).ConfigureAwait(false);
                     // Exceptions inside the task, including timeouts, stay in the task; the catch
                     // below sees them only if Wait rethrows.
@@ -105,14 +105,12 @@ namespace Evmevik.Application.UploadBadgeOffline
                         if (commonInfo.Data.Override)
                         {
                             ConfigOrigin = ConfigOriginEnum.Server;
-                            // UiConfig is taken as is; if the server sends null, the finally block
-                            // would throw on UiConfig.Hidden*.
-                            UiConfig = commonInfo.Data.UiConfig;
+                            // Null UI and transport sections from the server keep the current values.
+                            UiConfig = commonInfo.Data.UiConfig ?? UiConfig;
                             
                             AutoUpload = commonInfo.Data.AutoUpload;
                             UploadType = commonInfo.Data.UploadType;
                             UploadDelete = commonInfo.Data.UploadDelete;
-                            // Null transport sections from the server keep the current values.
                             FtpConfig = commonInfo.Data.FtpConfig ?? FtpConfig;
                             HttpConfig = commonInfo.Data.HttpConfig ?? HttpConfig;
                             OssConfig = commonInfo.Data.OssConfig ?? OssConfig;

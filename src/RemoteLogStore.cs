@@ -63,7 +63,12 @@ public class RemoteLogStore : IDisposable
     public void Dispose()
     {
         _cancellationTokenSource?.Cancel();
-        _cancellationTokenSource?.Dispose();
-        _writeTask?.Dispose();
+        // The loop may still be sending or sleeping: the source and the task are disposed once it
+        // has ended.
+        _writeTask?.ContinueWith(t =>
+        {
+            _cancellationTokenSource?.Dispose();
+            t.Dispose();
+        });
     }
 }

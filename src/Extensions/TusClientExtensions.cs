@@ -84,10 +84,8 @@ public static class TusClientExtensions
                     break;
                 }
 
-                var sizeCount = size * (i + 1);
-
                 var length = totalLength - start;
-                var uploadLength = length > sizeCount ? size : length;
+                var uploadLength = length > size ? size : length;
                 // The last part takes the remainder. For example, 100 bytes over 3 parts gives
                 // size 33 and parts 0-33, 33-66 and 66-100.
                 if (i == parallelCount - 1)
@@ -239,7 +237,9 @@ public static class TusClientExtensions
                 }
 
                 //如果未找到文件则直接跳到
-                if (model.FileInfoList.FirstOrDefault(t => t.CacheFilePath == fileInfo.FullName) is not { } uiFile)
+                // The list is read on the UI thread, which adds rows to it while a drive is read.
+                var uiFile = App.Current.Dispatcher.Invoke(() => model.FileInfoList.FirstOrDefault(t => t.CacheFilePath == fileInfo.FullName));
+                if (uiFile == null)
                 {
                     await Task.Delay(1000, cancellationToken);
                     continue;
@@ -315,6 +315,9 @@ public static class TusClientExtensions
         }
         finally
         {
+            // Parts still running, e.g. after the caller cancelled during the progress wait, stop
+            // before their streams are disposed.
+            uploadCancellationTokenSource.Cancel();
             //释放
             foreach (var stream in streams)
             {

@@ -133,7 +133,7 @@ public class FtpUploadProvider : IUploadProvider
             var path = Path.Combine(dir, fileInfo.Name);
             // The transfer itself has a fixed 120 second limit and ignores the caller's token, so
             // user cancellation stops only the connect and folder steps.
-            var cancel = new CancellationTokenSource(120_000);
+            using var cancel = new CancellationTokenSource(120_000);
             var status = await ftpClient.UploadFile(fileInfo.FullName, path, FtpRemoteExists.Overwrite, true, FtpVerify.None, progress,
                     cancel.Token);
             if (status == FtpStatus.Success)

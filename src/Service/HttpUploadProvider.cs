@@ -61,7 +61,11 @@ public class HttpUploadProvider : IUploadProvider
 
         var newUrl = url.Scheme + "://" + url.Host + ":" + url.Port.ToString() + "/server_url?fileId=" + fileId;
 
-        var response = await httpClient.GetAsync(newUrl);
+        using var response = await httpClient.GetAsync(newUrl);
+        if (!response.IsSuccessStatusCode)
+        {
+            return string.Empty;
+        }
         var resJson = await response.Content.ReadAsStringAsync();
         var dto = JsonSerializer.Deserialize<FurionApiResponse<string>>(resJson, JsonSerializerOptionsWeb.Default);
         return dto.Data;

@@ -75,11 +75,12 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
             }
             catch (Exception e)
             {
-                _logger.LogError("文件上传失败：{error}，{fileName}", filepath, e);
+                _logger.LogError(e, "文件上传失败：{error}，{fileName}", e.Message, filepath);
                 return string.Empty;
             }
-            //host拆解出域名(如https://oss-cn-chengdu.aliyuncs.com)
-            var uri = new Uri(_commonSettingsOptions.OssConfig.OssEndpoint);
+            //host拆解出域名(如https://oss-cn-chengdu.aliyuncs.com, 或不带协议的 oss-cn-chengdu.aliyuncs.com)
+            var endpoint = _commonSettingsOptions.OssConfig.OssEndpoint;
+            var uri = new Uri(endpoint.Contains("://") ? endpoint : "https://" + endpoint);
             return "https://" + _commonSettingsOptions.OssConfig.OssBucketName.TrimEnd('/') + "." + uri.Host + "/" + newfile;
         }
 

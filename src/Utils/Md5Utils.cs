@@ -17,11 +17,9 @@ public static class Md5Utils
     /// <returns></returns>
     public static string CreateMd5(string input)
     {
-        // Input is encoded as ASCII, so every non-ASCII character becomes '?' before hashing, and
-        // strings that differ only in such characters give the same hash.
         using var md5 = MD5.Create();
         //将字符串转换成字节数组
-        byte[] byteOld = Encoding.ASCII.GetBytes(input);
+        byte[] byteOld = Encoding.UTF8.GetBytes(input);
         //调用加密方法
         byte[] byteNew = md5.ComputeHash(byteOld);
         //将加密结果转换为字符串
@@ -50,9 +48,10 @@ public static class Md5Utils
     /// </summary>
     internal static string GetMd5FromFile(string filePath, long? endIndex, out MD5 newMd5)
     {
+        newMd5 = null;
         try
         {
-            using var fs = new FileStream(filePath, FileMode.Open);
+            using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var oldMd5 = MD5.Create();
             newMd5 = MD5.Create();
 
@@ -76,6 +75,7 @@ public static class Md5Utils
         }
         catch (Exception ex)
         {
+            newMd5?.Dispose();
             newMd5 = new MD5CryptoServiceProvider();
             return Guid.NewGuid().ToString("N");
         }
@@ -92,7 +92,7 @@ public static class Md5Utils
         try
         {
             //当文件小于endIndex 取文件大小
-            using var fs = new FileStream(filePath, FileMode.Open);
+            using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var oldMd5 = MD5.Create();
             var buffer = new byte[1048576];
             var bufferNew = new byte[1048576];
@@ -131,9 +131,8 @@ public static class Md5Utils
     {
         try
         {
-            // A FileStream opened with only a FileMode asks for read and write access, so a
-            // read-only file lands in the catch.
-            using var fs = new FileStream(filePath, FileMode.Open);
+            // Read access only, shared with other writers, so read-only and open files hash too.
+            using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var oldMd5 = MD5.Create();
 
             //计算指定Stream 对象的哈希值

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
 
@@ -19,14 +20,16 @@ public abstract class NtpTime
             // 123 is the standard NTP port.
             var ipEndPoint = new IPEndPoint(addresses[0], 123);
 
-            using var client = new UdpClient();
+            using var client = new UdpClient(ipEndPoint.AddressFamily);
             var ntpData = new byte[48];
             ntpData[0] = 0x1B; // Version Number: 3, Mode: Client
             ntpData[1] = 0x04;
             ntpData[2] = 0x03;
             await client.SendAsync(ntpData, ntpData.Length, ipEndPoint);
 
-            var receiveResult = await client.ReceiveAsync();
+            // A reply that never comes ends the wait after 5 s, and the local clock is used.
+            using var timeout = new CancellationTokenSource(5000);
+            var receiveResult = await client.ReceiveAsync(timeout.Token);
             var response = receiveResult.Buffer;
 
             var responseOffset = 40; // NTP response offset for transmit timestamp

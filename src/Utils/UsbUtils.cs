@@ -139,8 +139,8 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
         /// </summary>
         private static ExternalDiskInfo[] GetDisks()
         {
-            var disks = new ManagementClass("Win32_DiskDrive");
-            var instances = disks.GetInstances();
+            using var disks = new ManagementClass("Win32_DiskDrive");
+            using var instances = disks.GetInstances();
 
             var list = new List<ExternalDiskInfo>();
             var logger = AppStartup.App.GetRequiredService<ILogger<UsbUtils>>();
@@ -160,9 +160,11 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
                 {
                     if (mediaType.ToLower() != "fixed hard disk media")
                     {
-                        foreach (var entry in mo.GetRelated("Win32_DiskPartition").OfType<ManagementObject>())
+                        using var partitions = mo.GetRelated("Win32_DiskPartition");
+                        foreach (var entry in partitions.OfType<ManagementObject>())
                         {
-                            foreach (var disk in entry.GetRelated("Win32_LogicalDisk"))
+                            using var logicalDisks = entry.GetRelated("Win32_LogicalDisk");
+                            foreach (var disk in logicalDisks)
                             {
                                 var diskProperties = disk.Properties.OfType<PropertyData>().ToArray();
                                 var serialNumber = diskProperties
@@ -180,7 +182,7 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
                                     ShortPnpDeviceId = GetShortName(pnpDeviceId),
                                     TotalFreeSpace = long.TryParse(
                                         diskProperties
-                                            .FirstOrDefault(t => t.Name == "FreeSpace")?.Value.ToString(),
+                                            .FirstOrDefault(t => t.Name == "FreeSpace")?.Value?.ToString(),
                                         out var s)
                                         ? s
                                         : 0
@@ -242,7 +244,8 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
             // Second pass over Win32_PnPEntity. Only entities whose DeviceID contains USB are
             // kept, and they are used to pair serial numbers with the disks found above.
             var infos = new List<ExternalDiskInfo>();
-            var pnpEntity = new ManagementObjectSearcher(null, @"SELECT * FROM Win32_PnPEntity").Get();
+            using var searcher = new ManagementObjectSearcher(null, @"SELECT * FROM Win32_PnPEntity");
+            using var pnpEntity = searcher.Get();
             var entities = pnpEntity.OfType<ManagementObject>().ToArray();
             logger.LogInformation("解析到磁盘数:{count}", disks.Length);
 
@@ -294,6 +297,11 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
                 };
 
                 infos.Add(info);
+            }
+
+            foreach (var entity in entities)
+            {
+                entity.Dispose();
             }
 
             foreach (var info in infos)

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text;
 using Evmevik.Application.UploadBadgeOffline.Utils;
 using Xunit;
 
@@ -21,6 +22,14 @@ public class Md5UtilsTests
         md5.TransformFinalBlock(bytes, prefix, bytes.Length - prefix);
         Assert.Equal(Md5Utils.GetHashCodeFromFile(path), Md5Utils.ToHexString(md5.Hash));
         Assert.Equal(Convert.ToHexString(MD5.HashData(bytes)), Md5Utils.GetHashCodeFromFile(path));
+    }
+
+    [Fact]
+    public void CreateMd5_HashesTheUtf8TextSoPathsDifferingInChineseDiffer()
+    {
+        const string path = @"C:\工牌工具\BadgeOfflineTools.exe";
+        Assert.Equal(Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(path))), Md5Utils.CreateMd5(path));
+        Assert.NotEqual(Md5Utils.CreateMd5(path), Md5Utils.CreateMd5(@"C:\录音工具\BadgeOfflineTools.exe"));
     }
 
     [Fact]

@@ -29,5 +29,10 @@ public class NtpTimeTests
     {
         var time = await NtpTime.GetNetworkTimeAsync("no-such-host.invalid");
         Assert.InRange(time, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
+
+        // A server that never answers: the query gives up instead of waiting forever.
+        using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 123));
+        time = await NtpTime.GetNetworkTimeAsync("127.0.0.1").WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.InRange(time, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
     }
 }
