@@ -25,6 +25,11 @@ namespace Evmevik.Application.UploadBadgeOffline
         /// 应用程序单实例锁对象
         /// </summary>
         private Mutex _mutex;
+
+        /// <summary>
+        /// Only a mutex this process created is owned by it and may be released.
+        /// </summary>
+        private bool _ownsMutex;
         
         /// <summary>
         /// 获取当前应用程序的实例
@@ -130,6 +135,7 @@ namespace Evmevik.Application.UploadBadgeOffline
                 var md5Key = Md5Utils.CreateMd5(path);
                 //init mutex
                 _mutex = new Mutex(true, md5Key, out var createNew);
+                _ownsMutex = createNew;
                 // The mutex is held as long as _mutex is alive; if it were a local, collection
                 // could free the name and let a second copy start.
                 if (createNew || isRestart)
@@ -143,9 +149,10 @@ namespace Evmevik.Application.UploadBadgeOffline
             // 应用程序退出事件处理
             Exit += (sender, args) =>
             {
-                // ReleaseMutex throws if this thread does not own the mutex, e.g. when a restart
-                // started without ownership.
-                _mutex?.ReleaseMutex();
+                // A restart that started while the old process held the mutex does not own it, and
+                // an owned mutex is released once.
+                if (_ownsMutex) _mutex.ReleaseMutex();
+                _ownsMutex = false;
             };
         }
 
@@ -191,9 +198,8 @@ namespace Evmevik.Application.UploadBadgeOffline
         public void Dispose()
         {
             // 释放互斥锁
-            _mutex?.ReleaseMutex();
-            // Dispose calls ReleaseMutex again after the Exit handler already did; a second
-            // release of a non-owned mutex throws.
+            if (_ownsMutex) _mutex.ReleaseMutex();
+            _ownsMutex = false;
             _mutex?.Dispose();
         }
         

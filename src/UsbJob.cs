@@ -90,11 +90,12 @@ public class UsbJob : IDisposable
             return;
         }
 
+        var locked = false;
         try
         {
             // The exchange is the real guard: of two ticks that both passed the read above, only
-            // the one that swaps 0 to 1 proceeds.
-            if (Interlocked.Exchange(ref _running, 1) == 0) //加锁
+            // the one that swaps 0 to 1 proceeds, and only that one releases the guard.
+            if (locked = Interlocked.Exchange(ref _running, 1) == 0) //加锁
             {
                 // At most one queued task is looked at per tick; an item not yet due is written
                 // back to the end of the queue.
@@ -152,7 +153,8 @@ public class UsbJob : IDisposable
                                 // 异步执行下载和重启
                                 upModel.DownloadUpdateAsync().ContinueWith(t =>
                                 {
-                                    if (mainWindowModel.EnableTypeFilter) // 下载完成后重启
+                                    // Only a download that finished and unpacked restarts the program.
+                                    if (t.Result && mainWindowModel.EnableTypeFilter) // 下载完成后重启
                                         upModel.RestartApplication(false);
                                 });
                             }
@@ -218,7 +220,7 @@ public class UsbJob : IDisposable
         }
         finally
         {
-            Interlocked.Exchange(ref _running, 0); //解锁
+            if (locked) Interlocked.Exchange(ref _running, 0); //解锁
         }
     }
 

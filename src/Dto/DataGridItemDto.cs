@@ -88,11 +88,11 @@ public partial class DataGridItemDto : ObservableObject
         var canUpload = model.ValidateDeviceStatus();
 
         var cancellationTokenSource = model.CancellationTokenSource;
-        // A missing or already cancelled source is replaced, so the retry runs with a token that
-        // can still be cancelled.
+        // A missing or already cancelled source is replaced, so the retry and its re-queue run
+        // with a token that can still be cancelled.
         if (cancellationTokenSource == null || cancellationTokenSource.IsCancellationRequested)
         {
-            model.CancellationTokenSource = new CancellationTokenSource();
+            model.CancellationTokenSource = cancellationTokenSource = new CancellationTokenSource();
         }
         // If the device check fails, the click does nothing.
         if (canUpload)

@@ -69,7 +69,7 @@ public partial class DriveInfoDto : ObservableObject
     [RelayCommand]
     private void DeleteFile()
     {
-        var result = HandyControl.Controls.MessageBox.Error("确认删除已完成上传的文件?", "文件删除");
+        var result = HandyControl.Controls.MessageBox.Ask("确认删除已完成上传的文件?", "文件删除");
         if (result != MessageBoxResult.OK)
         {
             return;
@@ -136,7 +136,7 @@ public partial class DriveInfoDto : ObservableObject
                     {
                         Log.Warning("重新识别失败: {deviceNo},{ex}", DeviceNo, t.Exception?.Message);
                     }
-                }, cancellationToken: cancellationToken);
+                }, cancellationToken: cancellationToken).Unwrap();
         }, cancellationToken);
     }
 }

@@ -237,7 +237,15 @@ public partial class MainWindowModel : ObservableObject, IDisposable
                 }
                 foreach (var name in names)
                 {
-                    GetDeviceInfoFormSerialPort(name);
+                    // A port that cannot be opened, e.g. a busy one, does not stop the others.
+                    try
+                    {
+                        GetDeviceInfoFormSerialPort(name);
+                    }
+                    catch (Exception e)
+                    {
+                        _logger.LogWarning("扫描串口异常：{msg}",e.Message);
+                    }
                 }
             }
             catch (Exception e)
@@ -669,8 +677,9 @@ public partial class MainWindowModel : ObservableObject, IDisposable
         var cacheDir = GetCacheDir();
         if(!device.IsChecked) return;
         if(device.Disable) return;
-        DispatcherInvoke(() => { device.Status = "读取中"; });
+        // A device without a drive, e.g. one known only by its serial port, is not shown as reading.
         if (string.IsNullOrWhiteSpace(device.DriveInfo?.Name)) return;
+        DispatcherInvoke(() => { device.Status = "读取中"; });
         var path = Path.Combine(device.DriveInfo.Name, UsbOptions.UsbBasePath);
         var types = FilterFileTypes.ToArray();
         var files = GetDirectoryAllFiles(path, types);
@@ -768,7 +777,8 @@ public partial class MainWindowModel : ObservableObject, IDisposable
                     // is gone.
                     if (!File.Exists(tempFilePath))
                     {
-                        DispatcherInvoke(() => { file.StatusDesc = "待读取"; });
+                        // The row is copied again from this device file.
+                        DispatcherInvoke(() => { file.StatusDesc = "待读取"; file.DeviceFilePath = driveFile; });
                         waitCacheFiles.Add(file);
                     }
                 }
@@ -801,9 +811,10 @@ public partial class MainWindowModel : ObservableObject, IDisposable
         {
             ProgressBarValue = 0;
             // totals is the sum of all pending source sizes. It is used as the 100% mark for the
-            // shared progress bar, so 3 files of 2, 3 and 5 MB give a base of 10 MB.
+            // shared progress bar, so 3 files of 2, 3 and 5 MB give a base of 10 MB. Files already
+            // gone from the device count nothing and are skipped below.
             var fileInfos = waitCacheFiles.Select(t => new FileInfo(t.DeviceFilePath));
-            var totals = fileInfos.Select(t => t.Length).Sum();
+            var totals = fileInfos.Where(t => t.Exists).Select(t => t.Length).Sum();
             long read = 0;
             foreach (var file in waitCacheFiles)
             {
@@ -911,10 +922,16 @@ public partial class MainWindowModel : ObservableObject, IDisposable
                     copied = existsLength;
                     fileMode = FileMode.Append;
                 }
+                else
+                {
+                    // The copy restarts at zero, so the prefix bytes must not stay in the hash.
+                    md.Dispose();
+                    md = null;
+                }
             }
 
             var totalLength = fileInfo.Length;
-            // Only created fresh when no resume hash was handed back above; creating one
+            // Only created fresh when no resume hash was kept above; creating one
             // unconditionally would drop the prefix from the hash.
             md ??=MD5.Create();
             using (var outputStream = new FileStream(tempFile.FullName, fileMode, FileAccess.Write))
@@ -1010,11 +1027,12 @@ public partial class MainWindowModel : ObservableObject, IDisposable
             await Task.CompletedTask;
             return;
         }
+        var locked = false;
         try
         {
             // The exchange claims the running flag; if another caller won the race in between,
-            // this pass does nothing.
-            if (Interlocked.Exchange(ref _running, 1) == 0)
+            // this pass does nothing and leaves the flag to the winner.
+            if (locked = Interlocked.Exchange(ref _running, 1) == 0)
             {
                 var types = FilterFileTypes.ToArray();
                 var deviceCopy = DeviceList.ToArray();
@@ -1096,7 +1114,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
         }
         finally
         {
-            Interlocked.Exchange(ref _running, 0);
+            if (locked) Interlocked.Exchange(ref _running, 0);
         }
     }
 
@@ -1139,7 +1157,9 @@ public partial class MainWindowModel : ObservableObject, IDisposable
         var isCanceled = false;
         try
         {
-            var file = FileInfoList.FirstOrDefault(t => t.CacheFilePath == dataGridItemDto.CacheFilePath);
+            // The list is read on the UI thread, which adds rows to it while a drive is read.
+            DataGridItemDto file = null;
+            DispatcherInvoke(() => file = FileInfoList.FirstOrDefault(t => t.CacheFilePath == dataGridItemDto.CacheFilePath));
             if (file == null)
             {
                 _logger.LogWarning("文件在列表不存在:" + dataGridItemDto.CacheFilePath);
@@ -1222,6 +1242,11 @@ public partial class MainWindowModel : ObservableObject, IDisposable
                             Message = "fileUrl 为空！" + file.CacheFilePath
                         });
                         DispatcherInvoke(() => { dataGridItemDto.StatusDesc = "待重试"; });
+                    }
+                    else
+                    {
+                        // The retry loop retries only what throws.
+                        throw new InvalidOperationException("fileUrl 为空！" + file.CacheFilePath);
                     }
                 }
             }
@@ -1329,7 +1354,8 @@ public partial class MainWindowModel : ObservableObject, IDisposable
 
                     foreach (var path in paths)
                     {
-                        var item = FileInfoList.FirstOrDefault(t => t.CacheFilePath == path);
+                        DataGridItemDto item = null;
+                        DispatcherInvoke(() => item = FileInfoList.FirstOrDefault(t => t.CacheFilePath == path));
                         if (item == null)
                         {
                             continue;

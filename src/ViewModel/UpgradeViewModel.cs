@@ -195,6 +195,9 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                 {
                     _logger.LogInformation("开始解压更新包");
                     var nextDirBak = Path.Combine(Environment.CurrentDirectory, "next_bak");
+                    // A backup left by an earlier failed attempt would make the move throw.
+                    if (Directory.Exists(nextDirBak))
+                        Directory.Delete(nextDirBak, true);
                     if (Directory.Exists(_nextDir))
                         Directory.Move(_nextDir, nextDirBak);
                     ZipFile.ExtractToDirectory(updatePackageFile, _nextDir, Encoding.UTF8);
@@ -304,11 +307,10 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
 
 
 
-            Process.Start(new ProcessStartInfo(nextPath)
+            Process.Start(new ProcessStartInfo(nextPath, args)
             {
                 UseShellExecute = false,
-                WorkingDirectory = Environment.CurrentDirectory,
-                Arguments = string.Join(" ", args.ToArray())
+                WorkingDirectory = Environment.CurrentDirectory
             });
             CloseApplication();
         }
@@ -330,8 +332,8 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
         /// <summary>
         /// 下载更新
         /// </summary>
-        /// <returns></returns>
-        public async Task DownloadUpdateAsync()
+        /// <returns>false when the download or the unpacking failed</returns>
+        public async Task<bool> DownloadUpdateAsync()
         {
             try
             {
@@ -354,7 +356,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                 if (File.Exists(updatePackageFile))
                     File.Delete(updatePackageFile);
 
-                var fileStream = File.Create(updatePackageFile);
+                using var fileStream = File.Create(updatePackageFile);
 
                 using (var stream = await resp.Content.ReadAsStreamAsync())
                 {
@@ -391,12 +393,14 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
 
                     _downloading = false;
                     FileOverrideCompletedEvent?.Invoke();
+                    return true;
                 }
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, ex.Message);
                 _downloading = false;
+                return false;
             }
         }
     }

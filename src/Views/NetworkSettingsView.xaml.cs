@@ -23,6 +23,11 @@ public partial class NetworkSettingsView : UserControl
     /// </summary>
     private readonly ConcurrentQueue<string> _concurrentQueue = new();
 
+    /// <summary>
+    /// Set while a configuration runs, so editing a field does not enable a second run.
+    /// </summary>
+    private bool _configuring;
+
     public NetworkSettingsView()
     {
         InitializeComponent();
@@ -153,6 +158,8 @@ public partial class NetworkSettingsView : UserControl
         Thread.Sleep(2000);
         if (!(sender is SerialPort port)) return;
         var length = port.BytesToRead;
+        // An earlier event of the same reply has read it all.
+        if (length == 0) return;
         var buffer = new byte[length];
         port.Read(buffer, 0, length);
 
@@ -162,6 +169,7 @@ public partial class NetworkSettingsView : UserControl
 
     private void ButtonConfigNet_OnClick(object sender, RoutedEventArgs e)
     {
+        _configuring = true;
         ButtonConfigNet.IsEnabled = false;
         ButtonConfigNet.Content = "配网中";
         var account = WifiNameTextBox.Text;
@@ -174,6 +182,7 @@ public partial class NetworkSettingsView : UserControl
 
             Dispatcher.Invoke(() =>
             {
+                _configuring = false;
                 ButtonConfigNet.IsEnabled = true;
                 ButtonConfigNet.Content = "一键配网";
                 // 显示结果
@@ -236,7 +245,7 @@ public partial class NetworkSettingsView : UserControl
 
         AccountErrorTextBlock.Visibility = validAccount ? Visibility.Collapsed : Visibility.Visible;
         PasswordErrorTextBlock.Visibility = validPassword ? Visibility.Collapsed : Visibility.Visible;
-        ButtonConfigNet.IsEnabled = validAccount && validPassword;
+        ButtonConfigNet.IsEnabled = validAccount && validPassword && !_configuring;
     }
 
     #endregion

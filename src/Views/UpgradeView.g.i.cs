@@ -24,11 +24,16 @@ namespace Evmevik.Application.UploadBadgeOffline.Views {
             this.DataContext = viewModel;
         }
         
-        private void DownloadUpdate(object sender, RoutedEventArgs e)
+        private async void DownloadUpdate(object sender, RoutedEventArgs e)
         {
             this.ProgressBar.Visibility = Visibility.Visible;
             var viewModel = this.DataContext as UpgradeViewModel;
-            viewModel?.DownloadUpdateAsync().ConfigureAwait(false);
+            // A failed download hides the progress and says so; the button stays for another try.
+            if (viewModel != null && !await viewModel.DownloadUpdateAsync())
+            {
+                this.ProgressBar.Visibility = Visibility.Collapsed;
+                HandyControl.Controls.MessageBox.Show("下载更新失败，请重试");
+            }
         }
 
         public event Action CloseViewEvent;

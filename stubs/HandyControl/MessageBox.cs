@@ -7,9 +7,9 @@ public static class MessageBox
 {
     public static MessageBoxResult Show(string messageBoxText) => Run(() => System.Windows.MessageBox.Show(messageBoxText));
 
-    /// <summary>An OK/Cancel question with an error image.</summary>
-    public static MessageBoxResult Error(string messageBoxText, string caption = "") => Run(() =>
-        System.Windows.MessageBox.Show(messageBoxText, caption, MessageBoxButton.OKCancel, MessageBoxImage.Error));
+    /// <summary>An OK/Cancel question.</summary>
+    public static MessageBoxResult Ask(string messageBoxText, string caption = "") => Run(() =>
+        System.Windows.MessageBox.Show(messageBoxText, caption, MessageBoxButton.OKCancel, MessageBoxImage.Question));
 
     // Boxes are shown on the UI thread; callers on worker threads wait for the answer.
     private static MessageBoxResult Run(Func<MessageBoxResult> show)

@@ -24,12 +24,15 @@ public class UpgradeViewModelTests
     [Fact]
     public async Task DownloadUpdate_LeavesThePackageFilesInNext()
     {
-        CreateZip(UpdatePackage, "BadgeOfflineTools.txt");
+        File.Delete(UpdatePackage);
         var api = RestService.For<IToolHttpApi>(new HttpClient { BaseAddress = new Uri(ServerUrl()) });
         var model = new UpgradeViewModel(NullLogger<UpgradeViewModel>.Instance, api, new CommonSettingsOptions());
+        // The server has no package: the failed download says so, and nothing waits to restart.
+        Assert.False(await model.DownloadUpdateAsync());
 
+        CreateZip(UpdatePackage, "BadgeOfflineTools.txt");
         Assert.Equal("9.9.9.9", (await api.GetCommonInfo()).Data.Version);
-        await model.DownloadUpdateAsync();
+        Assert.True(await model.DownloadUpdateAsync());
 
         Assert.Equal("content of BadgeOfflineTools.txt", File.ReadAllText(Path.Combine(NextDir, "BadgeOfflineTools.txt")));
         Assert.False(File.Exists(Path.Combine(Environment.CurrentDirectory, "update.zip")));
@@ -51,6 +54,9 @@ public class UpgradeViewModelTests
     {
         var updateZip = Path.Combine(Environment.CurrentDirectory, "update.zip");
         CreateZip(updateZip, "staged.txt");
+        // A backup folder left over from an earlier failed run does not stop the unpacking.
+        Directory.CreateDirectory(NextDir);
+        Directory.CreateDirectory(Path.Combine(Environment.CurrentDirectory, "next_bak"));
         var model = new UpgradeViewModel(NullLogger<UpgradeViewModel>.Instance, null, new CommonSettingsOptions());
 
         model.UnZipUpdate();
