@@ -46,27 +46,27 @@ namespace Evmevik.Application.UploadBadgeOffline
         {
             // The company match is case-insensitive because the name is lower-cased before lookup.
             if (!string.IsNullOrWhiteSpace(options.Company) &&
-                 Configs.TryGetValue(options.Company.ToLower(), out var out_obj))
+                 Configs.TryGetValue(options.Company.ToLower(), out var config))
             {
                 // A default only replaces a section with no secret set, so configured credentials
                 // always win.
-                if (out_obj is FtpConfigDto out_ftp && string.IsNullOrWhiteSpace(options.FtpConfig?.FtpPass))
+                if (config is FtpConfigDto ftpConfig && string.IsNullOrWhiteSpace(options.FtpConfig?.FtpPass))
                 {
-                    options.FtpConfig = out_ftp;
+                    options.FtpConfig = ftpConfig;
                     // The transport type follows the default that was applied; each key holds one
                     // object, so only one branch runs per company.
                     options.UploadType = "ftp";
                 }
 
-                if (out_obj is AliOssConfigDto out_oss && string.IsNullOrWhiteSpace(options.OssConfig?.AccessKeySecret))
+                if (config is AliOssConfigDto ossConfig && string.IsNullOrWhiteSpace(options.OssConfig?.AccessKeySecret))
                 {
-                    options.OssConfig = out_oss;
+                    options.OssConfig = ossConfig;
                     options.UploadType = "oss";
                 }
 
-                if (out_obj is HttpConfigDto out_http && string.IsNullOrWhiteSpace(options.HttpConfig?.UploadEndpoint))
+                if (config is HttpConfigDto httpConfig && string.IsNullOrWhiteSpace(options.HttpConfig?.UploadEndpoint))
                 {
-                    options.HttpConfig = out_http;
+                    options.HttpConfig = httpConfig;
                     options.UploadType = "http";
                 }
             }

@@ -109,8 +109,8 @@ public partial class MainWindow
             var updateViewModel = AppStartup.App.GetRequiredService<UpgradeViewModel>();
             // CheckUpdate and DownloadUpdateAsync are waited on synchronously inside Loaded, so
             // the window stays unresponsive until both finish.
-            var updateRs = updateViewModel.CheckUpdate().ConfigureAwait(false).GetAwaiter().GetResult();
-            if (updateRs)
+            var hasUpdate = updateViewModel.CheckUpdate().ConfigureAwait(false).GetAwaiter().GetResult();
+            if (hasUpdate)
             {
                 _logger.LogInformation("检测到新版本,正在后台更新,请稍等");
                 updateViewModel.DownloadUpdateAsync().ConfigureAwait(false).GetAwaiter().GetResult();
@@ -126,8 +126,8 @@ public partial class MainWindow
             // program would restart itself on every launch.
             if (updateViewModel.ShouldBeUseNext() && !string.IsNullOrWhiteSpace(nextProgram))
             {
-                var processModule = Process.GetCurrentProcess().MainModule?.FileName;
-                if (processModule != nextProgram)
+                var currentProgram = Process.GetCurrentProcess().MainModule?.FileName;
+                if (currentProgram != nextProgram)
                     updateViewModel.RestartApplication(false);
             }
 

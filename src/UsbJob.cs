@@ -128,21 +128,21 @@ public class UsbJob : IDisposable
                 using var serviceScope = _scopeFactory.CreateScope();
                 var uploadService = serviceScope.ServiceProvider.GetRequiredService<IUploadService>();
                 var mainWindowModel = serviceScope.ServiceProvider.GetRequiredService<MainWindowModel>();
-                var upModel = serviceScope.ServiceProvider.GetRequiredService<UpgradeViewModel>();
+                var upgradeViewModel = serviceScope.ServiceProvider.GetRequiredService<UpgradeViewModel>();
 
                 // An existing update.zip means a download already finished, so no version check is
                 // made and no second download is queued.
                 if (!File.Exists(Path.Combine(Environment.CurrentDirectory, "update.zip")))
                 {
                     var toolHttpApi = serviceScope.ServiceProvider.GetRequiredService<IToolHttpApi>();
-                    var res1 = toolHttpApi.GetCommonInfo(LiteDbUtils.GetTenantId() + "")
+                    var commonInfo = toolHttpApi.GetCommonInfo(LiteDbUtils.GetTenantId() + "")
                         .ConfigureAwait(false)
                         .GetAwaiter()
                         .GetResult();
                     // Versions are compared numerically, e.g. 1.10.0 is newer than 1.9.0; a
                     // malformed version string throws and ends this run.
-                    if (res1.Succeeded && res1.Data != null &&
-                        new Version(res1.Data.Version) > new Version(upModel.Version))
+                    if (commonInfo.Succeeded && commonInfo.Data != null &&
+                        new Version(commonInfo.Data.Version) > new Version(upgradeViewModel.Version))
                     {
                         AddTask(() =>
                         {
@@ -151,11 +151,11 @@ public class UsbJob : IDisposable
                             if (!File.Exists(Path.Combine(Environment.CurrentDirectory, "update.zip")))
                             {
                                 // 异步执行下载和重启
-                                upModel.DownloadUpdateAsync().ContinueWith(t =>
+                                upgradeViewModel.DownloadUpdateAsync().ContinueWith(t =>
                                 {
                                     // Only a download that finished and unpacked restarts the program.
                                     if (t.Result && mainWindowModel.EnableTypeFilter) // 下载完成后重启
-                                        upModel.RestartApplication(false);
+                                        upgradeViewModel.RestartApplication(false);
                                 });
                             }
                         }, TimeSpan.FromSeconds(5));
@@ -168,37 +168,36 @@ public class UsbJob : IDisposable
 
                 // Copied to an array so the loop does not fail if the device list changes
                 // meanwhile.
-                var dirs = mainWindowModel.DeviceList.ToArray();
+                var devices = mainWindowModel.DeviceList.ToArray();
                 var tasks = new List<Task>();
-                var upgradeViewModel = serviceScope.ServiceProvider.GetRequiredService<UpgradeViewModel>();
                 var version = upgradeViewModel.Version;
-                foreach (var dir in dirs)
+                foreach (var device in devices)
                 {
-                    if (dir.Disable)
+                    if (device.Disable)
                     {
                         continue;
                     }
 
-                    if (dir.DriveInfo == null)
+                    if (device.DriveInfo == null)
                     {
-                        if (!string.IsNullOrWhiteSpace(dir.Root))
+                        if (!string.IsNullOrWhiteSpace(device.Root))
                         {
-                            dir.DriveInfo = GetDriveInfo(dir.Root);
+                            device.DriveInfo = GetDriveInfo(device.Root);
                         }
                     }
 
-                    if (dir.DriveInfo == null) continue;
+                    if (device.DriveInfo == null) continue;
 
                     var createHeartbeatLogInput = new CreateHeartbeatLogInput()
                     {
                         UploadToolVersion = version,
-                        DeviceNo = dir.DeviceNo,
-                        RemainStorageSize = (long)dir.DriveInfo.AvailableFreeSpace / 1024
+                        DeviceNo = device.DeviceNo,
+                        RemainStorageSize = (long)device.DriveInfo.AvailableFreeSpace / 1024
                     };
                     tasks.Add(uploadService.HeartbeatAsync(createHeartbeatLogInput));
                 }
 
-                var seriTask = Task.Run(async () =>
+                var uploadLogTask = Task.Run(async () =>
                 {
                     var infos = LiteDbUtils.GetNoUploadLogFileInfos();
                     foreach (var info in infos)
@@ -206,7 +205,7 @@ public class UsbJob : IDisposable
                         await uploadService.CreateUploadFileAsync(info.DeviceNo, info, info.FileUrl, true);
                     }
                 });
-                tasks.Add(seriTask);
+                tasks.Add(uploadLogTask);
 
                 // Waits at most 20 s; work still running after that keeps going, but the run guard
                 // is released and the next tick can start.

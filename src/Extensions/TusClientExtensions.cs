@@ -132,27 +132,27 @@ public static class TusClientExtensions
         {
             #region 上传文件
             //上传文件
-            foreach (var list in listUrl)
+            foreach (var part in listUrl)
             {
                 // Each part opens its own read stream so that parts can read concurrently. The
                 // finally block disposes every stream.
-                var stream = new ChunkRangeStream(fileInfo.OpenRead(), list.Start, list.End - list.Start);
+                var stream = new ChunkRangeStream(fileInfo.OpenRead(), part.Start, part.End - part.Start);
                 streams.Add(stream);
                 var waitTask = Task.Run(async () => await
                     tusClient.TusPatchAsync(new TusPatchRequestOption
                     {
-                        FileLocation = new Uri(list.Url),
+                        FileLocation = new Uri(part.Url),
                         Stream = stream,
                         OnProgressAsync = x =>
                         {
                             // Stores the absolute byte count reached within this part. The
                             // progress loop sums these counts across all parts.
-                            if (!cancellationToken.IsCancellationRequested) list.UploadSize = x.UploadedSize;
+                            if (!cancellationToken.IsCancellationRequested) part.UploadSize = x.UploadedSize;
                             return Task.CompletedTask;
                         },
                         OnCompletedAsync = async x =>
                         {
-                            list.IsCompleted = true;
+                            part.IsCompleted = true;
                             await Task.CompletedTask;
                         },
                         OnFailedAsync = async x =>
@@ -171,14 +171,14 @@ public static class TusClientExtensions
                                     //判断内容是否
                                     if (content.Contains("complete")) //完成
                                     {
-                                        list.UploadSize = list.End - list.Start;
-                                        list.IsCompleted = true;
+                                        part.UploadSize = part.End - part.Start;
+                                        part.IsCompleted = true;
                                         Log.Information("上传完成:{ex}", content);
                                         return;
                                     }
 
                                     hasExp = true;
-                                    list.HasError = true;
+                                    part.HasError = true;
                                     // A 423 (Locked) response adds a 5-second pause before
                                     // returning, so the retry does not hit the lock again straight
                                     // away.
@@ -192,14 +192,14 @@ public static class TusClientExtensions
                                 else
                                 {
                                     hasExp = true;
-                                    list.HasError = true;
+                                    part.HasError = true;
                                     Log.Error("上传任务异常:{ex}, {message}", x.Exception.Message, x.OriginResponseMessage?.ReasonPhrase);
                                 }
                             }
                             catch (Exception e)
                             {
                                 hasExp = true;
-                                list.HasError = true;
+                                part.HasError = true;
                                 Log.Error("上传处理异常:{ex}", e);
                             }
                         },

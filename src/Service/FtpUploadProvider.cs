@@ -26,9 +26,9 @@ public class FtpUploadProvider : IUploadProvider
     private readonly CommonSettingsOptions _commonSettingsOptions;
     private readonly IFtpLogger _ftpLogger;
 
-    public FtpUploadProvider(CommonSettingsOptions edieConfigModel, IFtpLogger ftpLogger)
+    public FtpUploadProvider(CommonSettingsOptions commonSettingsOptions, IFtpLogger ftpLogger)
     {
-        _commonSettingsOptions = edieConfigModel;
+        _commonSettingsOptions = commonSettingsOptions;
         _ftpLogger = ftpLogger;
     }
 

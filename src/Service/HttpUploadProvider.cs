@@ -32,12 +32,12 @@ public class HttpUploadProvider : IUploadProvider
 
     public UploadTypeEnum UploadType => UploadTypeEnum.http;
 
-    public HttpUploadProvider(CommonSettingsOptions edieConfigModel,
+    public HttpUploadProvider(CommonSettingsOptions commonSettingsOptions,
         IHttpClientFactory httpClientFactory,
         ITusClient tusClient,
         IServiceProvider serviceProvider)
     {
-        _commonSettingsOptions = edieConfigModel;
+        _commonSettingsOptions = commonSettingsOptions;
         _httpClientFactory = httpClientFactory;
         _tusClient = tusClient;
         _serviceProvider = serviceProvider;
@@ -126,12 +126,12 @@ public class HttpUploadProvider : IUploadProvider
         // 切换网络后 url 中host 变化了重新创建url
         if (!string.IsNullOrWhiteSpace(uploadStatus.RenewalUrl))
         {
-            if (Uri.TryCreate(uploadStatus.RenewalUrl, UriKind.Absolute, out var uri1) &&
-                Uri.TryCreate(_commonSettingsOptions.HttpConfig.UploadEndpoint, UriKind.Absolute, out var uri2))
+            if (Uri.TryCreate(uploadStatus.RenewalUrl, UriKind.Absolute, out var renewalUri) &&
+                Uri.TryCreate(_commonSettingsOptions.HttpConfig.UploadEndpoint, UriKind.Absolute, out var endpointUri))
             {
                 // A stored location on another host or port cannot be resumed after a network
                 // switch, so a new upload is created on the current endpoint.
-                if (uri1.Host != uri2.Host || uri1.Port != uri2.Port)
+                if (renewalUri.Host != endpointUri.Host || renewalUri.Port != endpointUri.Port)
                 {
                     var options = new TusCreateRequestOption
                     {

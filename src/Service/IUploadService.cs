@@ -19,10 +19,10 @@ public interface IUploadService
     /// <param name="fileInfo"></param>
     /// <param name="serverUrl"></param>
     /// <param name="status"></param>
-    /// <param name="Message"></param>
+    /// <param name="message"></param>
     /// <param name="cancellationToken"></param>
     /// <returns></returns>
-    Task<bool> CreateUploadFileLogAsync(string deviceNo, FileInfo fileInfo, string serverUrl, string status, string Message,
+    Task<bool> CreateUploadFileLogAsync(string deviceNo, FileInfo fileInfo, string serverUrl, string status, string message,
         CancellationToken cancellationToken = default);
 
     /// <summary>
@@ -38,9 +38,9 @@ public interface IUploadService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// The no argument is the device number that is checked against the server.
+    /// Checks the device number against the server.
     /// </summary>
-    Task<CheckDeviceOutputDto> CheckDeviceAsync(string no, CancellationToken cancellationToken = default);
+    Task<CheckDeviceOutputDto> CheckDeviceAsync(string deviceNo, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Callers should not expect a result from the heartbeat, since this method returns none.

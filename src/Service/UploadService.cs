@@ -31,7 +31,7 @@ public class UploadService : IUploadService
         _logger = logger;
     }
 
-    public async Task<CheckDeviceOutputDto> CheckDeviceAsync(string no, CancellationToken cancellationToken = default)
+    public async Task<CheckDeviceOutputDto> CheckDeviceAsync(string deviceNo, CancellationToken cancellationToken = default)
     {
         if (_commonSettingsOptions.IntranetMode)
         {
@@ -41,7 +41,7 @@ public class UploadService : IUploadService
         try
         {
             var res = await _httpClientFactory.CreateClient().GetFromJsonAsync<FurionApiResponse<CheckDeviceOutputDto>>(
-                GetUri("check-device?deviceNo=" + Uri.EscapeDataString(no)), JsonSerializerOptionsWeb.Default,
+                GetUri("check-device?deviceNo=" + Uri.EscapeDataString(deviceNo)), JsonSerializerOptionsWeb.Default,
                 cancellationToken);
             var output = res?.Data ?? new CheckDeviceOutputDto();
             // The tenant id of an enabled badge is what GetCommonInfo sends afterwards.
@@ -50,12 +50,12 @@ public class UploadService : IUploadService
                 LiteDbUtils.SetTenantId(output.TenantId);
             }
 
-            _logger.LogInformation("设备 {deviceNo} 校验结果:{enable}", no, output.Enable);
+            _logger.LogInformation("设备 {deviceNo} 校验结果:{enable}", deviceNo, output.Enable);
             return output;
         }
         catch (Exception e)
         {
-            _logger.LogError("设备 {deviceNo} 校验失败:{msg}", no, e.Message);
+            _logger.LogError("设备 {deviceNo} 校验失败:{msg}", deviceNo, e.Message);
             return new CheckDeviceOutputDto();
         }
     }
@@ -133,7 +133,7 @@ public class UploadService : IUploadService
     }
 
     public async Task<bool> CreateUploadFileLogAsync(string deviceNo, FileInfo fileInfo, string serverUrl, string status,
-        string Message, CancellationToken cancellationToken = default)
+        string message, CancellationToken cancellationToken = default)
     {
         if (_commonSettingsOptions.IntranetMode)
         {
@@ -150,7 +150,7 @@ public class UploadService : IUploadService
             StartTime = LiteDbUtils.ParseStartTime(fileInfo, deviceNo),
             TotalMilliseconds = GetAudioMilliseconds(fileInfo),
             UploadStatus = status,
-            ErrorMessage = Message
+            ErrorMessage = message
         };
         return await PostAsync("upload-file-log", input, cancellationToken);
     }

@@ -11,7 +11,7 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
     public class AliyunOssUtils
     {
         private readonly ILogger<AliyunOssUtils> _logger;
-        private OssClient? _clinet;
+        private OssClient? _client;
         private readonly CommonSettingsOptions _commonSettingsOptions;
         public AliyunOssUtils(ILogger<AliyunOssUtils> logger)
         {
@@ -19,16 +19,16 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
             _commonSettingsOptions = AppStartup.App.GetRequiredService<CommonSettingsOptions>();
         }
 
-        public OssClient Clinet
+        public OssClient Client
         {
             get
             {
-                if (_clinet == null)
+                if (_client == null)
                 {
                     var accessKeyId = string.IsNullOrWhiteSpace(_commonSettingsOptions.OssConfig.AccessKeyId) ?AppConst.DefaultKeyId : _commonSettingsOptions.OssConfig.AccessKeyId;
-                    _clinet = new OssClient(_commonSettingsOptions.OssConfig.OssEndpoint, accessKeyId, _commonSettingsOptions.OssConfig.AccessKeySecret);
+                    _client = new OssClient(_commonSettingsOptions.OssConfig.OssEndpoint, accessKeyId, _commonSettingsOptions.OssConfig.AccessKeySecret);
                 }
-                return _clinet;
+                return _client;
             }
 
         }
@@ -63,7 +63,7 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
                         var req = new PutObjectRequest(_commonSettingsOptions.OssConfig.OssBucketName, newfile, filestream);
                         // 注册进度回调函数。
                         req.StreamTransferProgress += streamProgressCallback;
-                        var res = this.Clinet.PutObject(req);
+                        var res = this.Client.PutObject(req);
                         _logger.LogInformation("文件上传成功 {newfile}", newfile);
                     }
                 }
@@ -93,7 +93,7 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
         {
             try
             {
-                return Clinet.DoesObjectExist(_commonSettingsOptions.OssConfig.OssBucketName, objectName);
+                return Client.DoesObjectExist(_commonSettingsOptions.OssConfig.OssBucketName, objectName);
             }
             catch (OssException ex)
             {

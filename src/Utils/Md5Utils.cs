@@ -19,11 +19,11 @@ public static class Md5Utils
     {
         using var md5 = MD5.Create();
         //将字符串转换成字节数组
-        byte[] byteOld = Encoding.UTF8.GetBytes(input);
+        byte[] inputBytes = Encoding.UTF8.GetBytes(input);
         //调用加密方法
-        byte[] byteNew = md5.ComputeHash(byteOld);
+        byte[] hashBytes = md5.ComputeHash(inputBytes);
         //将加密结果转换为字符串
-        return byteNew.ToHexString();
+        return hashBytes.ToHexString();
     }
 
     /// <summary>

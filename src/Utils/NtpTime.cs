@@ -15,8 +15,8 @@ public abstract class NtpTime
         // local clock, and callers cannot tell the two results apart.
         try
         {
-            var ipAddress = await Dns.GetHostEntryAsync(ntpServer);
-            var addresses = ipAddress.AddressList;
+            var hostEntry = await Dns.GetHostEntryAsync(ntpServer);
+            var addresses = hostEntry.AddressList;
             // 123 is the standard NTP port.
             var ipEndPoint = new IPEndPoint(addresses[0], 123);
 

@@ -277,12 +277,12 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
                         serialNumber = GetShortName(text);
                         if (!string.IsNullOrWhiteSpace(serialNumber))
                         {
-                            var fors = infos.Where(t => t.PnpDeviceId.Contains(serialNumber)).ToList();
-                            foreach (var o in fors.Where(info =>
+                            var matchingInfos = infos.Where(t => t.PnpDeviceId.Contains(serialNumber)).ToList();
+                            foreach (var matchingInfo in matchingInfos.Where(info =>
                                          string.IsNullOrWhiteSpace(info.SerialNumber) &&
                                          !string.IsNullOrWhiteSpace(serialNumber)))
                             {
-                                o.SerialNumber = serialNumber;
+                                matchingInfo.SerialNumber = serialNumber;
                             }
                         }
                     }

@@ -88,7 +88,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
         _uploadProviders = AppStartup.App.GetServices<IUploadProvider>();
         _commonSettingsOptions = AppStartup.App.GetRequiredService<CommonSettingsOptions>();
         _filterFileTypes = new ObservableCollection<string> { ".mp3", ".wav" };
-        _serialPortScanTask = new Task(() => { ScanSerialPortAsyncAsync().ConfigureAwait(false); });
+        _serialPortScanTask = new Task(() => { ScanSerialPortAsync().ConfigureAwait(false); });
         _uploadTask = new Task(() => { HandleUploadChannel().ConfigureAwait(false); });
         _scanFileTask = new Task(() => { HandleDeviceInfoAsync().ConfigureAwait(false); });
         ToolTitle = "Contoso设备工具包 V" + AppStartup.App.GetRequiredService<UpgradeViewModel>().Version;
@@ -103,14 +103,14 @@ public partial class MainWindowModel : ObservableObject, IDisposable
     private static Dictionary<string, string> ParseDInfo(string info)
     {
         var dictionary = new Dictionary<string, string>();
-        var enumerable = from t in info.Split(' ')
+        var items = from t in info.Split(' ')
             select t.Trim();
-        foreach (var item in enumerable)
+        foreach (var item in items)
         {
-            var num = item.IndexOf(':');
-            if (num > 0)
+            var colonIndex = item.IndexOf(':');
+            if (colonIndex > 0)
             {
-                dictionary.Add(item.Substring(0, num), item.Substring(num + 1));
+                dictionary.Add(item.Substring(0, colonIndex), item.Substring(colonIndex + 1));
             }
         }
 
@@ -125,7 +125,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
     {
         var sp = sender as SerialPort;
         if (sp == null) return;
-        var value = _serialPortList.TryGetValue(sp.PortName, out var portInfo);
+        var hasPortInfo = _serialPortList.TryGetValue(sp.PortName, out var portInfo);
         if (sp.BytesToRead == 0) return;
         try
         {
@@ -144,7 +144,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
                         break;
                     }
                 }
-                if(value&&portInfo.WaitTimeSeconds>0 &&portInfo.WaitTimeSeconds<=DateTimeExtensions.GetUnixTimeSeconds(DateTime.Now))
+                if(hasPortInfo&&portInfo.WaitTimeSeconds>0 &&portInfo.WaitTimeSeconds<=DateTimeExtensions.GetUnixTimeSeconds(DateTime.Now))
                 {
                     break;
                 }
@@ -166,9 +166,9 @@ public partial class MainWindowModel : ObservableObject, IDisposable
             // A badge already known from its USB disk but without a port gets the port name
             // attached. A reply with an unknown ID adds a placeholder row marked as an unknown
             // device, unless this port already has a row.
-            if (dictionary.TryGetValue("ID", out var value2))
+            if (dictionary.TryGetValue("ID", out var deviceNo))
             {
-                var device = DeviceList.FirstOrDefault(t => t.DeviceNo == value2);
+                var device = DeviceList.FirstOrDefault(t => t.DeviceNo == deviceNo);
                 if (device != null)
                 {
                     if (string.IsNullOrWhiteSpace(device.SerialName))
@@ -188,7 +188,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
                         DeviceList.Add(new DriveInfoDto()
                         {
                             SerialName = sp.PortName,
-                            DeviceNo = value2,
+                            DeviceNo = deviceNo,
                             Status = "未知设备",
                             IsChecked = true
                         });
@@ -197,9 +197,9 @@ public partial class MainWindowModel : ObservableObject, IDisposable
             }
 
             // A successful reply resets the retry counter, so the scanner keeps polling this port.
-            if (_serialPortList.TryGetValue(sp.PortName, out var sportInfoDto))
+            if (_serialPortList.TryGetValue(sp.PortName, out var repliedPortInfo))
             {
-                sportInfoDto.ResetRetryCount();
+                repliedPortInfo.ResetRetryCount();
             }
         }
         catch (Exception ex)
@@ -211,7 +211,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
             // The deadline is cleared after closing so the scanner may send the next command on
             // its next pass.
             sp.SafeClose();
-            if (value)
+            if (hasPortInfo)
             {
                 Interlocked.Exchange(ref portInfo.WaitTimeSeconds, 0);
             }
@@ -222,7 +222,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
     /// Runs once per second until shutdown. It drops ports that vanished, then polls every present
     /// port. Cancelling the main token makes the delay throw and ends the loop.
     /// </summary>
-    private async Task ScanSerialPortAsyncAsync()
+    private async Task ScanSerialPortAsync()
     {
         while (!_mainCancellationTokenSource.IsCancellationRequested)
         {
@@ -240,7 +240,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
                     // A port that cannot be opened, e.g. a busy one, does not stop the others.
                     try
                     {
-                        GetDeviceInfoFormSerialPort(name);
+                        GetDeviceInfoFromSerialPort(name);
                     }
                     catch (Exception e)
                     {
@@ -304,21 +304,21 @@ public partial class MainWindowModel : ObservableObject, IDisposable
     /// logged once (count 5 becomes 6) and then skipped for good, until a reply resets the count or
     /// the port disappears.
     /// </summary>
-    private void GetDeviceInfoFormSerialPort(string name)
+    private void GetDeviceInfoFromSerialPort(string name)
     {
-        var sportDto = _serialPortList.GetOrAdd(name, t => new SerialPortInfo(0, CreateSerialPort(name)));
-        if (sportDto.RetryCount == 5)
+        var portInfo = _serialPortList.GetOrAdd(name, t => new SerialPortInfo(0, CreateSerialPort(name)));
+        if (portInfo.RetryCount == 5)
         {
             _logger.LogInformation("{name} 重试次数达到上限，跳过",name);
-            sportDto.IncrementRetryCount();
+            portInfo.IncrementRetryCount();
             return;
         }
-        if (sportDto.RetryCount > 5)
+        if (portInfo.RetryCount > 5)
         {
             return;
         }
         // While a request is waiting for a reply, nothing more is sent to the port.
-        if(sportDto.WaitTimeSeconds>0 &&sportDto.WaitTimeSeconds>DateTimeExtensions.GetUnixTimeSeconds(DateTime.Now))
+        if(portInfo.WaitTimeSeconds>0 &&portInfo.WaitTimeSeconds>DateTimeExtensions.GetUnixTimeSeconds(DateTime.Now))
         {
             _logger.LogInformation("串口 {name}正在等待数据",name);
             return;
@@ -330,27 +330,27 @@ public partial class MainWindowModel : ObservableObject, IDisposable
             // A known badge without a mounted drive is told to switch to USB-disk mode. Once the
             // drive is mounted, the port is left alone.
             if(!string.IsNullOrWhiteSpace(deviceInfoDto.Root)) return;
-            if (!sportDto.SerialPort.IsOpen)
+            if (!portInfo.SerialPort.IsOpen)
             {
                 _logger.LogInformation("尝试打开串口 {name}",name);
-                sportDto.SerialPort.Open();
+                portInfo.SerialPort.Open();
             }
             Serilog.Log.Information("打开U盘模式:{command}","AT+MOUNT");
-            sportDto.SerialPort.WriteLine("AT+MOUNT");
+            portInfo.SerialPort.WriteLine("AT+MOUNT");
             return;
         }
         
         try
         {
             //准备请求设备信息
-            Interlocked.Exchange(ref sportDto.WaitTimeSeconds, DateTime.Now.Add(TimeSpan.FromSeconds(10)).GetUnixTimeSeconds());
-            if (!sportDto.SerialPort.IsOpen)
+            Interlocked.Exchange(ref portInfo.WaitTimeSeconds, DateTime.Now.Add(TimeSpan.FromSeconds(10)).GetUnixTimeSeconds());
+            if (!portInfo.SerialPort.IsOpen)
             {
                 _logger.LogInformation("打开串口 {name}",name);
-                sportDto.SerialPort.Open();
+                portInfo.SerialPort.Open();
             }
 
-            sportDto.SerialPort.WriteLine("AT+DINFO");
+            portInfo.SerialPort.WriteLine("AT+DINFO");
             _logger.LogInformation("发送:{data} 到 串口 {name}","AT+DINFO", name);
         }
         catch (Exception e)
@@ -360,7 +360,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
         finally
         {
             // Every attempt counts, whether it succeeded or threw; only a reply resets the count.
-            sportDto.IncrementRetryCount();
+            portInfo.IncrementRetryCount();
         }
     }
     /// <summary>
@@ -439,7 +439,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
                         continue;
                     }
                     
-                    await LoadFileFormDriveAsync(item).ConfigureAwait(false);
+                    await LoadFileFromDriveAsync(item).ConfigureAwait(false);
                     _driveInfoChannel.TryRemove(key, out _);
                 }
                 catch (Exception ex)
@@ -469,10 +469,10 @@ public partial class MainWindowModel : ObservableObject, IDisposable
     /// </summary>
     public bool ValidateDeviceStatus()
     {
-        var enumerable = from t in DeviceList
+        var statuses = from t in DeviceList
             where !string.IsNullOrWhiteSpace(t.Status) && t.Status != "未知设备"
             select t.Status;
-        return enumerable.FirstOrDefault() switch
+        return statuses.FirstOrDefault() switch
         {
             "待重试" => false,
             "读取失败" => false,
@@ -517,8 +517,8 @@ public partial class MainWindowModel : ObservableObject, IDisposable
     }
     internal void UsbRemoveEvent()
     {
-        var serailNames = SerialPort.GetPortNames();
-        var removeNames = _serialPortList.Keys.Except(serailNames).ToArray();
+        var serialNames = SerialPort.GetPortNames();
+        var removeNames = _serialPortList.Keys.Except(serialNames).ToArray();
         foreach (var name in removeNames)
         {
             var deviceInfoDto = DeviceList.FirstOrDefault(t => t.SerialName == name);
@@ -663,7 +663,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
     /// groups, copies the not-yet-cached ones into the cache, and deletes the device copy once
     /// cached.
     /// </summary>
-    private async Task LoadFileFormDriveAsync(DriveInfoDto device)
+    private async Task LoadFileFromDriveAsync(DriveInfoDto device)
     {
         await Task.CompletedTask;
         // The device may have been removed from the list after it was queued; nothing is read
@@ -901,7 +901,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
         var fileMode = FileMode.Create;
         long copied = 0;
         var buffer = new byte[2097152];
-        var curSha256 = new byte[2097152];
+        var outputBuffer = new byte[2097152];
         MD5? md = null;
         try
         {
@@ -948,7 +948,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
                     outputStream.Flush();
                     // The output buffer receives a copy of the input block and is otherwise
                     // unused; the running digest is what matters.
-                    md.TransformBlock(buffer, 0, len, curSha256, 0);
+                    md.TransformBlock(buffer, 0, len, outputBuffer, 0);
                     read += len;
                     copied += len;
                     len = inputStream.Read(buffer, 0, buffer.Length);
@@ -1073,10 +1073,10 @@ public partial class MainWindowModel : ObservableObject, IDisposable
 
                     // Cached names start with the device number before the first "_", which
                     // recovers the device for files the database does not know.
-                    var arr = Path.GetFileNameWithoutExtension(fileName).Split('_');
+                    var nameParts = Path.GetFileNameWithoutExtension(fileName).Split('_');
                     if (string.IsNullOrWhiteSpace(status.FileName))
                     {
-                        LiteDbUtils.Add(cacheFile, arr.First());
+                        LiteDbUtils.Add(cacheFile, nameParts.First());
                     }
 
                     DispatcherInvoke(() =>
@@ -1092,7 +1092,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
                             StatusDesc = "已缓存",
                             IsUpload = false,
                             ProgressVisible = false,
-                            DeviceNo = arr.First(),
+                            DeviceNo = nameParts.First(),
                             Size = new FileInfo(cacheFile).Length.ToString(),
                             DeviceFilePath = status.FileName
                         };
@@ -1328,10 +1328,10 @@ public partial class MainWindowModel : ObservableObject, IDisposable
             if (_uploadChannel.Keys.Count > 0)
             {
                 EnableTypeFilter = false;
-                var group = _uploadChannel.Keys
+                var deviceGroups = _uploadChannel.Keys
                     .GroupBy(t => Path.GetFileNameWithoutExtension(t).Split('_').First()).ToList();
                 _commonSettingsOptions.RefreshConfig();
-                foreach (var g in group)
+                foreach (var deviceGroup in deviceGroups)
                 {
                     if (CancellationTokenSource?.IsCancellationRequested ?? false)
                     {
@@ -1343,14 +1343,14 @@ public partial class MainWindowModel : ObservableObject, IDisposable
                         break;
                     }
 
-                    var device = this.DeviceList.FirstOrDefault(t => t.DeviceNo == g.Key);
+                    var device = this.DeviceList.FirstOrDefault(t => t.DeviceNo == deviceGroup.Key);
                     if (device is { LoadFileComplete: false })
                     {
                         this._logger.LogDebug("当前设备文件正在读取中{0}...暂时跳过", device.DeviceNo);
                         continue;
                     }
 
-                    IOrderedEnumerable<string> paths = g.OrderBy(t => Path.GetFileNameWithoutExtension(t).Split('_').Last());
+                    IOrderedEnumerable<string> paths = deviceGroup.OrderBy(t => Path.GetFileNameWithoutExtension(t).Split('_').Last());
 
                     foreach (var path in paths)
                     {

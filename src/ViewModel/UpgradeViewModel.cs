@@ -120,11 +120,11 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
 
         private static void PrepareCheckUpdate()
         {
-            var nextFiles = Directory.GetFiles(Environment.CurrentDirectory, "*.*", SearchOption.TopDirectoryOnly);
-            foreach (var nextFilePath in nextFiles)
+            var currentFiles = Directory.GetFiles(Environment.CurrentDirectory, "*.*", SearchOption.TopDirectoryOnly);
+            foreach (var currentFilePath in currentFiles)
             {
-                var currentFile = new FileInfo(nextFilePath);
-                if (Path.GetFileName(nextFilePath) == "appsettings.json")
+                var currentFile = new FileInfo(currentFilePath);
+                if (Path.GetFileName(currentFilePath) == "appsettings.json")
                     continue;
                 if (!currentFile.Exists)
                     continue;

@@ -46,7 +46,7 @@ public partial class NetworkSettingsView : UserControl
     private SerialPort CreateSerialPort(string name)
     {
         var port = new SerialPort();
-        port.DataReceived += port_OnReceiveDatazz;
+        port.DataReceived += Port_OnDataReceived;
         port.PortName = name;
         port.BaudRate = 115200;
         port.DataBits = 8;
@@ -151,7 +151,7 @@ public partial class NetworkSettingsView : UserControl
         return errorLogs;
     }
 
-    private void port_OnReceiveDatazz(object sender, SerialDataReceivedEventArgs e)
+    private void Port_OnDataReceived(object sender, SerialDataReceivedEventArgs e)
     {
         // Waits for the device to finish its reply, so a multi-part response is read as one chunk
         // instead of several queue entries.

@@ -70,14 +70,14 @@ namespace Evmevik.Application.UploadBadgeOffline.Views {
             if (_commonSettingsOptions != null
                 && _commonSettingsOptions.ConfigOrigin == ConfigOriginEnum.Local)
             {
-                var uploadtype = (UploadTypeEnum)Enum.Parse(typeof(UploadTypeEnum), _commonSettingsOptions.UploadType);
+                var uploadType = (UploadTypeEnum)Enum.Parse(typeof(UploadTypeEnum), _commonSettingsOptions.UploadType);
                 _commonSettingsOptions.FtpConfig.FtpPass = FtpPass.Password;
                 _commonSettingsOptions.OssConfig.AccessKeySecret = AccessKeySecret.Password;
                 LiteDbUtils.SetAutoUpload(_commonSettingsOptions.AutoUpload);
-                LiteDbUtils.SetUploadType(uploadtype);
+                LiteDbUtils.SetUploadType(uploadType);
                 LiteDbUtils.SetUploadCompletedDelete(_commonSettingsOptions.UploadDelete);
                 
-                switch (uploadtype)
+                switch (uploadType)
                 {
                     case UploadTypeEnum.oss:
                         LiteDbUtils
@@ -276,23 +276,23 @@ namespace Evmevik.Application.UploadBadgeOffline.Views {
         {
             Task.Run(async () =>
             {
-                var currenttime = await NtpTime.GetNetworkTimeAsync(_commonSettingsOptions.NtpServer);
+                var currentTime = await NtpTime.GetNetworkTimeAsync(_commonSettingsOptions.NtpServer);
                 var model = AppStartup.App.GetRequiredService<MainWindowModel>();
-                foreach (var handle in model._serialPortList.Values)
+                foreach (var portInfo in model._serialPortList.Values)
                 {
-                    if (handle.SerialPort == null)
+                    if (portInfo.SerialPort == null)
                     {
                         continue;
                     }
 
                     try
                     {
-                        if (!handle.SerialPort.IsOpen)
+                        if (!portInfo.SerialPort.IsOpen)
                         {
-                            handle.SerialPort.Open();
+                            portInfo.SerialPort.Open();
                         }
         
-                        handle.SerialPort.Write($"AT+STIME={currenttime.ToString("yyyyMMddHHmmss")}");
+                        portInfo.SerialPort.Write($"AT+STIME={currentTime.ToString("yyyyMMddHHmmss")}");
                     }
                     catch (Exception ex)
                     {
