@@ -47,7 +47,7 @@ public class RemoteLogStore : IDisposable
                     var res = await _toolHttpApi.ClientLogAsync(log);
                     res.EnsureSuccessStatusCode();
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     await Writer.WriteAsync(log);
                     // Backs off half a second after a failure so an unreachable server is not hit

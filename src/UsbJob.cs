@@ -57,8 +57,7 @@ public class UsbJob : IDisposable
             // Only the first character of the root is used as the drive letter, e.g. "E:\\" gives
             // drive "E".
             if (string.IsNullOrWhiteSpace(name)) return null;
-            var driveInfo = new DriveInfo(name[0]+"");
-            return driveInfo;
+            return new DriveInfo(name[0]+"");
         }
         catch
         {
@@ -192,7 +191,7 @@ public class UsbJob : IDisposable
                     {
                         UploadToolVersion = version,
                         DeviceNo = device.DeviceNo,
-                        RemainStorageSize = (long)device.DriveInfo.AvailableFreeSpace / 1024
+                        RemainStorageSize = device.DriveInfo.AvailableFreeSpace / 1024
                     };
                     tasks.Add(uploadService.HeartbeatAsync(createHeartbeatLogInput));
                 }

@@ -46,7 +46,7 @@ public partial class DataGridItemDto : ObservableObject
             // 1,024,000.
             if (long.TryParse(_size, out var length))
             {
-                double kb = length / Convert.ToDouble(1024);
+                double kb = length / 1024d;
                 if (kb > 1024 * 1000)
                 {
                     // GB

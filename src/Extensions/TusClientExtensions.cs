@@ -26,8 +26,7 @@ public static class TusClientExtensions
 {
     private static string GetAbsoluteUri(string endpoint, string uriString)
     {
-        Uri result = null;
-        if (!Uri.TryCreate(uriString, UriKind.RelativeOrAbsolute, out result))
+        if (!Uri.TryCreate(uriString, UriKind.RelativeOrAbsolute, out var result))
             throw new TusException("Invalid location header", null, null);
 
         if (!uriString.StartsWith("https://") && !uriString.StartsWith("http://"))

@@ -113,7 +113,7 @@ public class FtpUploadProvider : IUploadProvider
 
             // Zero or a negative setting both give a limit of 0, which leaves the upload rate
             // unlimited.
-            var limit = (uint)(_commonSettingsOptions.FtpConfig.UploadRateLinmt > 0 ? _commonSettingsOptions.FtpConfig.UploadRateLinmt : 0);
+            var limit = _commonSettingsOptions.FtpConfig.UploadRateLinmt > 0 ? _commonSettingsOptions.FtpConfig.UploadRateLinmt : 0;
 
             ftpClient.Config.UploadRateLimit = limit;
             ftpClient.Config.VerifyMethod = FtpVerifyMethod.Checksum;

@@ -33,8 +33,7 @@ public class OssUploadProvider : IUploadProvider
     private static string GetOssKey()
     {
         var now = DateTime.Today;
-        var key = "audio"+ "/" + now.ToString("yyyy/MM/dd/").Replace("-", "/");
-        return key;
+        return "audio"+ "/" + now.ToString("yyyy/MM/dd/").Replace("-", "/");
     }
 
 

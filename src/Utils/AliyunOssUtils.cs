@@ -63,7 +63,7 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
                         var req = new PutObjectRequest(_commonSettingsOptions.OssConfig.OssBucketName, newfile, filestream);
                         // 注册进度回调函数。
                         req.StreamTransferProgress += streamProgressCallback;
-                        var res = this.Client.PutObject(req);
+                        Client.PutObject(req);
                         _logger.LogInformation("文件上传成功 {newfile}", newfile);
                     }
                 }

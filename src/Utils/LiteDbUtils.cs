@@ -395,7 +395,7 @@ public class LiteDbUtils
             var serverConfigModel = new ServerConfigModel
             {
                 ConfigName = "Default",
-                UploadType = Enum.TryParse(config.UploadType, out UploadTypeEnum type) ? (int)type : intranetMode ? 2 : 1,
+                UploadType = Enum.TryParse(config.UploadType, out UploadTypeEnum type) ? (int)type : intranetMode ? (int)UploadTypeEnum.ftp : (int)UploadTypeEnum.http,
                 HttpUploadEndpoint = httpUploadEndpoint,
                 UploadDelete = uploadDelete,
                 AutoUpload = autoUpload,

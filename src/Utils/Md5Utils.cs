@@ -73,7 +73,7 @@ public static class Md5Utils
 
             return oldMd5.Hash.ToHexString();
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             newMd5?.Dispose();
             newMd5 = new MD5CryptoServiceProvider();
@@ -115,7 +115,7 @@ public static class Md5Utils
             // Hash can only be read after TransformFinalBlock has been called.
             return oldMd5.Hash.ToHexString();
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             // Any failure, such as a missing or locked file or a negative endIndex, returns a
             // random 32-character GUID so the result will not match another file's hash.
@@ -140,7 +140,7 @@ public static class Md5Utils
 
             return buffer.ToHexString();
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             return Guid.NewGuid().ToString("N");
         }

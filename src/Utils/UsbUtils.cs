@@ -109,7 +109,7 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
 
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 RemoveUsbEventWatcher();
                 return false;
@@ -222,7 +222,7 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
             {
                 return Path.GetFileName(pnpDeviceId);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return string.Empty;
             }

@@ -393,7 +393,6 @@ public partial class MainWindowModel : ObservableObject, IDisposable
         if (!_serialPortList.TryGetValue(item.SerialName, out var sp)) return;
         try
         {
-            var can = new CancellationTokenSource(5000);
             if (!sp.SerialPort.IsOpen)
             {
                 sp.SerialPort.Open();
@@ -408,7 +407,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
             sp.SerialPort.WriteLine(command);
             Serilog.Log.Information("发送设置时间完成:{command},{serialName}",command,sp.PortName);
         }
-        catch (Exception e)
+        catch (Exception)
         {
         }
     }
@@ -444,17 +443,16 @@ public partial class MainWindowModel : ObservableObject, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    var driveInfo = item;
-                    DispatcherInvoke(() => { driveInfo.Status = "读取失败"; });
+                    DispatcherInvoke(() => { item.Status = "读取失败"; });
                     AppStartup.App.GetRequiredService<RemoteLogStore>().Writer.TryWrite(new ClientLogInput
                     {
-                        DeviceNo = driveInfo.DeviceNo,
+                        DeviceNo = item.DeviceNo,
                         Message = $"读取失败！{ex}"
                     });
                     await Task.Run(async () =>
                     {
                         await Task.Delay(1000);
-                        _driveInfoChannel.TryAdd(driveInfo.DeviceNo, driveInfo);
+                        _driveInfoChannel.TryAdd(item.DeviceNo, item);
                     });
                 }
             }
@@ -1132,7 +1130,7 @@ public partial class MainWindowModel : ObservableObject, IDisposable
                 await UploadAsync(dataGridItemDto, true, cancellationToken);
                 break;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (i < 4)
                 {
