@@ -347,14 +347,14 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
             {
                 logger.LogInformation("外接设备列表：{list}", builder.ToString());
 
-                var oldDrives = new List<string>();
+                var completedDrives = new List<string>();
                 foreach (var info in result)
                 {
                     var text = "名称:" + info.Name + " 编号: (" + info.SerialNumber + ") 短Id: " + info.ShortPnpDeviceId;
-                    oldDrives.Add(text);
+                    completedDrives.Add(text);
                 }
 
-                logger.LogInformation("补全信息后：{list}", string.Join(Environment.NewLine, oldDrives.ToArray()));
+                logger.LogInformation("补全信息后：{list}", string.Join(Environment.NewLine, completedDrives.ToArray()));
             }
 
             return result.ToArray();

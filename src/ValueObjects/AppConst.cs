@@ -9,7 +9,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ValueObjects
         ///  ADC 账号
         /// </summary>
         public const string DefaultKeyId = "YOUR_ACCESS_KEY_ID";
-        public const string UnKnowDevice = "未知设备";
+        public const string UnknownDevice = "未知设备";
         public const string ReadFail = "读取失败";
 
         /// <summary>

@@ -20,8 +20,8 @@ public partial class NetworkSettingsViewModel : ObservableObject
     {
         // Sorting first puts the strongest signal at the top, and the later filter and projection
         // keep that order.
-        var d = wifi.GetAccessPoints().OrderByDescending(x => x.SignalStrength);
-        foreach (var item in d.Where(x => !string.IsNullOrWhiteSpace(x.Name)).Select(x => x.Name).Distinct())
+        var accessPoints = wifi.GetAccessPoints().OrderByDescending(x => x.SignalStrength);
+        foreach (var item in accessPoints.Where(x => !string.IsNullOrWhiteSpace(x.Name)).Select(x => x.Name).Distinct())
         {
             WifiList.Add(item);
         }
